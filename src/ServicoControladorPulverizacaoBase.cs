@@ -46,7 +46,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         IDisposable
     {
         protected internal DisposableContainer DisposableContainer;
-        private readonly Mensagens.ModuloControlador.TiposControlador.Dados.IdentidadeTipoControlador identidadeTipoControlador;
+        private readonly Maquina.Mensagens.ModuloControlador.TiposControlador.Dados.IdentidadeTipoControlador identidadeTipoControlador;
         private readonly Stopwatch cronometroTempoProdutivo;
         private readonly Stopwatch cronometroTempoEmTranslado;
         private readonly Stopwatch cronometroTempoImprodutivo;
@@ -92,7 +92,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             this.monitorAlarmes.Elapsed += this.MonitorAlarmes_Elapsed;
         }
 
-        protected Mensagens.ModuloControlador.DispositivosControlando.Dados.IdentidadeDispositivoControlando Identidade { get; private set; }
+        protected Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados.IdentidadeDispositivoControlando Identidade { get; private set; }
         protected Bus Bus { get; }
         protected ServicoControlador<MetasSensorPulverizacao, MetasAlarmePulverizacao, MetasIndicadorPulverizacao, ParametroTipoAplicacaoPulverizacao, IndicadoresPulverizacao, SensoresPulverizacao, ComandoPulverizacao> ServicoControlador { get; }
         protected ServicoApontamentoAlarme<MetasSensorPulverizacao, MetasAlarmePulverizacao, MetasIndicadorPulverizacao, ParametroTipoAplicacaoPulverizacao, IndicadoresPulverizacao, SensoresPulverizacao, ComandoPulverizacao> ServicoApontamentoAlarme { get; }
