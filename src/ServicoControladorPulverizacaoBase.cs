@@ -717,11 +717,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             if (this.larguraImplemento > 0 && controlador.StatusPosicao.Velocidade.Value > 0f)
             {
                 // Worked example: 10 L/min * 600 / 6 km/h / 10 m = 100 L/ha, since 1 km/h over 1 m
-                // of width covers 1/600 ha per minute. The code multiplies by larguraImplemento
-                // where this example divides by it, so the stored value only matches this formula
-                // at a width of 1.
+                // of width covers 1/600 ha per minute.
                 controlador.Sensores.DoseRealLitrosPorHec = Convert.ToSingle(
-                    controlador.Sensores.VazaoLitrosPorMin * 600 / controlador.StatusPosicao.Velocidade.Value * this.larguraImplemento,
+                    controlador.Sensores.VazaoLitrosPorMin * 600 / controlador.StatusPosicao.Velocidade.Value / this.larguraImplemento,
                     System.Globalization.CultureInfo.InvariantCulture);
             }
 
