@@ -46,9 +46,14 @@ while ((linha = Console.ReadLine()) is not null)
     {
         await Executar(partes);
     }
-    catch (Exception e) when (e is FormatException or IndexOutOfRangeException or KeyNotFoundException or ArgumentException)
+    catch (Exception e) when (e is FormatException or IndexOutOfRangeException or KeyNotFoundException or ArgumentException or OverflowException)
     {
         Console.WriteLine($"  linha inválida: {e.Message}");
+        continue;
+    }
+    catch (InvalidOperationException e)
+    {
+        Console.WriteLine($"  não aplicada: {e.Message}");
         continue;
     }
     Mostrar(partes.Length > 1 && controladores.ContainsKey(partes[1]) ? partes[1] : null);

@@ -1,6 +1,6 @@
 // Stand-in for the embedded device behind the bus: its flow-controller and H-bridge messages, and
-// DispositivoEmbarcado, which keeps each declared component's configuration and command, logs every
-// command it receives, and publishes the status events the hardware reports.
+// DispositivoEmbarcado, which keeps each declared flow controller's configuration and status, logs
+// every command it receives, and publishes the status events the hardware reports.
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -93,22 +93,23 @@ namespace Solribex.Maquina.Embarcado.Componentes
     {
         private readonly Bus bus;
         private readonly Dictionary<IdentidadeComponente, ControladorFluxo> controladoresFluxo = new();
-        private readonly Dictionary<IdentidadeComponente, ComandoControladorFluxo> comandosFluxo = new();
-        private readonly Dictionary<IdentidadeComponente, ComandoSaidaPonteH?> saidasPonteH = new();
+        private readonly HashSet<IdentidadeComponente> saidasPonteH = new();
         private readonly List<object> recebidos = new();
 
         public DispositivoEmbarcado(Bus bus)
         {
             this.bus = bus;
             bus.RegisterRequestHandler<ConfigurarControladorFluxo, AvisosControladorFluxo>((r, _) =>
-                Receber(r, r.IdentidadeComponente, controladoresFluxo, c => controladoresFluxo[c] = controladoresFluxo[c] with { Configuracao = r.Configuracao with { } },
-                    AvisosControladorFluxo.Nenhum, AvisosControladorFluxo.ComponenteNaoEncontrado));
+            {
+                lock (recebidos)
+                    if (controladoresFluxo.TryGetValue(r.IdentidadeComponente, out var controlador))
+                        controladoresFluxo[r.IdentidadeComponente] = controlador with { Configuracao = r.Configuracao with { } };
+                return Receber(r, () => controladoresFluxo.ContainsKey(r.IdentidadeComponente), AvisosControladorFluxo.Nenhum, AvisosControladorFluxo.ComponenteNaoEncontrado);
+            });
             bus.RegisterRequestHandler<AlterarComandoControladorFluxo, AvisosControladorFluxo>((r, _) =>
-                Receber(r, r.IdentidadeComponente, controladoresFluxo, c => comandosFluxo[c] = r.Comando,
-                    AvisosControladorFluxo.Nenhum, AvisosControladorFluxo.ComponenteNaoEncontrado));
+                Receber(r, () => controladoresFluxo.ContainsKey(r.IdentidadeComponente), AvisosControladorFluxo.Nenhum, AvisosControladorFluxo.ComponenteNaoEncontrado));
             bus.RegisterRequestHandler<AlterarComandoSaidaPonteH, AvisosSaidaPonteH>((r, _) =>
-                Receber(r, r.IdentidadeComponente, saidasPonteH, c => saidasPonteH[c] = r.Comando,
-                    AvisosSaidaPonteH.Nenhum, AvisosSaidaPonteH.ComponenteNaoEncontrado));
+                Receber(r, () => saidasPonteH.Contains(r.IdentidadeComponente), AvisosSaidaPonteH.Nenhum, AvisosSaidaPonteH.ComponenteNaoEncontrado));
             bus.RegisterRequestHandler<ObterControladorFluxo, Result<ControladorFluxo, AvisosControladorFluxo>>((r, _) =>
             {
                 lock (recebidos)
@@ -133,14 +134,7 @@ namespace Solribex.Maquina.Embarcado.Componentes
         public void DeclararSaidaPonteH(IdentidadeComponente identidade)
         {
             lock (recebidos)
-                saidasPonteH.TryAdd(identidade, null);
-        }
-
-        /// <summary>The last flow command the component received, if any.</summary>
-        public ComandoControladorFluxo? ComandoFluxo(IdentidadeComponente identidade)
-        {
-            lock (recebidos)
-                return comandosFluxo.GetValueOrDefault(identidade);
+                saidasPonteH.Add(identidade);
         }
 
         /// <summary>The hardware reports a flow controller's status: it is kept and published.</summary>
@@ -157,16 +151,12 @@ namespace Solribex.Maquina.Embarcado.Componentes
         public Task InformarStatusSaidaPonteH(IdentidadeComponente identidade, CancellationToken cancellationToken = default)
             => bus.Publish(new StatusSaidaPonteHAlterado(identidade), cancellationToken);
 
-        private Task<TAviso> Receber<TComponente, TAviso>(object comando, IdentidadeComponente identidade, Dictionary<IdentidadeComponente, TComponente> componentes,
-            System.Action<IdentidadeComponente> aplicar, TAviso nenhum, TAviso naoEncontrado)
+        private Task<TAviso> Receber<TAviso>(object comando, System.Func<bool> declarado, TAviso nenhum, TAviso naoEncontrado)
         {
             lock (recebidos)
             {
                 recebidos.Add(comando);
-                if (!componentes.ContainsKey(identidade))
-                    return Task.FromResult(naoEncontrado);
-                aplicar(identidade);
-                return Task.FromResult(nenhum);
+                return Task.FromResult(declarado() ? nenhum : naoEncontrado);
             }
         }
     }

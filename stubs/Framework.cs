@@ -33,12 +33,9 @@ namespace Solribex.Framework.Aplicacao.Messaging
         private readonly ConcurrentDictionary<Type, Func<object, CancellationToken, Task<object>>> requestHandlers = new();
         private readonly List<(Type Tipo, Func<object, CancellationToken, Task> Handler)> eventHandlers = new();
 
-        public IDisposable RegisterRequestHandler<TRequest, TResponse>(Func<TRequest, CancellationToken, Task<TResponse>> handler)
+        public void RegisterRequestHandler<TRequest, TResponse>(Func<TRequest, CancellationToken, Task<TResponse>> handler)
             where TRequest : Request<TResponse>
-        {
-            requestHandlers[typeof(TRequest)] = async (request, ct) => (await handler((TRequest)request, ct).ConfigureAwait(false))!;
-            return new Unregister(() => requestHandlers.TryRemove(typeof(TRequest), out _));
-        }
+            => requestHandlers[typeof(TRequest)] = async (request, ct) => (await handler((TRequest)request, ct).ConfigureAwait(false))!;
 
         public async Task<TResp> Send<TResp>(Request<TResp> request, CancellationToken cancellationToken = default)
         {

@@ -1,6 +1,5 @@
 // Stand-in for the machine's message and registry types (identities, parameters, sensors,
 // indicators, commands, work sessions, telemetry) as the spraying services read and write them.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -12,7 +11,6 @@ using Solribex.Framework.Modelo;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.Sensores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens.TrabalhosPorAplicacao;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;

@@ -16,7 +16,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
 using Solribex.Maquina.Controladores.Hospedeiro;
-using Solribex.Maquina.Controladores.Modelo.Pulverizacao;
 using Solribex.Maquina.Controladores.Modelo.Pulverizacao.DependencyInversion;
 using Solribex.Maquina.Embarcado.Componentes;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo;
