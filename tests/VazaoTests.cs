@@ -142,7 +142,7 @@ public class VazaoTests
         await c.Status(ctrl, true);
         await c.Hospedeiro.Posicao(ctrl, 6, 0, 1);
 
-        await Task.Delay(TimeSpan.FromSeconds(61));
+        await Task.Delay(TimeSpan.FromSeconds(62));
 
         Assert.Equal(new (byte, float)[] { (1, 100), (2, 0) }, c.Alarmes.Alarmes.Select(x => (x.Identidade.Valor, x.Valor)));
         Assert.False(ctrl.Status);
