@@ -142,7 +142,8 @@ public class VazaoTests
         await c.Status(ctrl, true);
         await c.Hospedeiro.Posicao(ctrl, 6, 0, 1);
 
-        await Task.Delay(TimeSpan.FromSeconds(62));
+        // Half-way between the minute ticks, so that the test ends with no tick running.
+        await Task.Delay(TimeSpan.FromSeconds(90));
 
         Assert.Equal(new (byte, float)[] { (1, 100), (2, 0) }, c.Alarmes.Alarmes.Select(x => (x.Identidade.Valor, x.Valor)));
         Assert.False(ctrl.Status);
@@ -152,16 +153,17 @@ public class VazaoTests
     public async Task V8_MonitorDeMediaPonderada_GuardaAsMediasDaPaginaDeTelemetria()
     {
         await using var c = new Composicao();
-        var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true }, continua: 0.5);
+        var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true }, continua: 1);
         await c.Status(ctrl, true);
 
+        // Ticks come every 2 s; each wait ends half-way between two, so that no tick runs when the test ends.
         // A page whose real doses add up to zero leaves the averages as they are.
         c.Hospedeiro.AdicionarTelemetria(ctrl, 0, 50);
-        await Task.Delay(1500);
+        await Task.Delay(3000);
         Assert.Equal(0, ctrl.Indicador.MediaErroDosePorTrabalho);
 
         c.Hospedeiro.AdicionarTelemetria(ctrl, 200, 100);
-        await Task.Delay(1500);
+        await Task.Delay(2000);
         Assert.Equal(100, ctrl.Indicador.MediaDoseRealPorTrabalho);
         Assert.Equal(75, ctrl.Indicador.MediaErroDosePorTrabalho);
     }
