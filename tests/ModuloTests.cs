@@ -52,13 +52,16 @@ public class ModuloTests
     [Fact]
     public async Task F3_Calibracao_ComandaOFluxoNaVelocidadeDeSimulacaoSoParaVazaoIniciada()
     {
+        // The Vazao service serves one controller at a time, so the one without a component has its own composition.
+        await using (var sem = new Composicao())
+        {
+            var semComponente = new IdentidadeDispositivoControlando(new("d0"), Composicao.Tipo(3));
+            Assert.Same(AlteracaoRealizada.SemMudancas, await sem.Fabrica.ComandoCalibracaoAlterado(new("d0"), semComponente, 150, 5000, default));
+            await sem.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true }, fluxo: null, dispositivo: "d0");
+            Assert.Same(AlteracaoRealizada.SemMudancas, await sem.Fabrica.ComandoCalibracaoAlterado(new("d0"), semComponente, 150, 5000, default));
+        }
+
         await using var c = new Composicao();
-        var semComponente = new IdentidadeDispositivoControlando(new("d0"), Composicao.Tipo(3));
-
-        Assert.Same(AlteracaoRealizada.SemMudancas, await c.Fabrica.ComandoCalibracaoAlterado(new("d0"), semComponente, 150, 5000, default));
-        await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true }, fluxo: null, dispositivo: "d0");
-        Assert.Same(AlteracaoRealizada.SemMudancas, await c.Fabrica.ComandoCalibracaoAlterado(new("d0"), semComponente, 150, 5000, default));
-
         var vazao = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true, VelocidadeDeSimulacao = 6 });
         var id = vazao.DispositivoControlando.Identidade;
         Assert.Same(AlteracaoRealizada.Corretamente, await c.Fabrica.ComandoCalibracaoAlterado(id.IdentidadeDispositivo, id, 150, 5000, default));
