@@ -57,6 +57,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         private float startOffSetTempoProdutivo;
         private float startOffSetTempoEmTranslado;
         private float startOffSetTempoImprodutivo;
+        private float startOffSetAreaPercorrida;
 
         private Kilometre? distanciaTrabalhada = null;
         private double larguraImplemento = 0;
@@ -119,6 +120,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
         public virtual Task Finalizado(Controlador<MetasSensorPulverizacao, MetasAlarmePulverizacao, MetasIndicadorPulverizacao, ParametroTipoAplicacaoPulverizacao, IndicadoresPulverizacao, SensoresPulverizacao, ComandoPulverizacao> ctrl, CancellationToken cancellationToken)
         {
+            // Only the controller this service started is finalised; any other leaves it running.
+            if (this.Identidade != ctrl.DispositivoControlando.Identidade)
+                return Task.CompletedTask;
+
             this.Dispose();
 
             return Task.CompletedTask;
@@ -196,8 +201,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 valorIndicadorCapacidadeTanqueAtual = indicadoresTrabalho.CapacidadeTanqueAtual = 0;
             }
 
-            // These saved totals, in minutes, become the offsets that the stopwatch time of this
-            // run is added to.
+            // These saved totals, in minutes and hectares, become the offsets that the stopwatch
+            // time and the area of this run are added to.
+            this.startOffSetAreaPercorrida = (float)controlador.SessaoDeTrabalho.ValorIndicador.AreaPercorridaHectare;
             this.startOffSetTempoEmTranslado = (float)controlador.SessaoDeTrabalho.ValorIndicador.TempoTranslado;
             this.startOffSetTempoImprodutivo = (float)controlador.SessaoDeTrabalho.ValorIndicador.TempoParado;
             this.startOffSetTempoProdutivo = (float)controlador.SessaoDeTrabalho.ValorIndicador.TempoTrabalhado;
@@ -250,7 +256,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             };
             this.monitorMediaPonderada.Elapsed += this.MonitorMediaPonderada_Elapsed;
 
-            distanciaTrabalhada = distanciaTrabalhada ?? Kilometre.Zero;
+            distanciaTrabalhada = Kilometre.Zero;
 
             // With calibrated return the width is fixed to the whole boom, counting sections that
             // are off. Without it, only the sections switched on count, and
@@ -352,17 +358,17 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     this.startOffSetTempoProdutivo +
                     Convert.ToSingle(this.cronometroTempoProdutivo.Elapsed.TotalMinutes);
 
-                // Each position update adds its own leg to a running total. The total lives only
-                // in this instance and starts at zero in Inicializado, so the area restarts from
-                // zero each time the service is started, while the times resume from their saved
-                // offsets.
+                // Each position update adds its own leg to a running total. The total starts at
+                // zero in Inicializado, and its area is added to the saved area, as the times
+                // resume from their saved offsets.
                 this.distanciaTrabalhada =
                     this.distanciaTrabalhada + Conversion.ToKilometre(controlador.StatusPosicao.Distancia);
 
                 // The distance in km is turned into metres, multiplied by the width in metres and
                 // divided by 10000 m² per hectare. For example, 0.5 km over 20 m gives 500 * 20 /
                 // 10000 = 1 ha. A null distance gives null, which is then stored as 0.
-                double? areaPercorrida =
+                // The area saved at start-up is added to it.
+                double? areaPercorrida = this.startOffSetAreaPercorrida +
                     (this.distanciaTrabalhada?.Value * 1000)
                     * this.larguraImplemento
                     / 10000;
@@ -553,8 +559,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             try
             {
                 // The timer is stopped while this handler runs and restarted in finally, so a slow
-                // run cannot overlap the next tick. As an async void handler, any exception here
-                // goes unobserved by the timer.
+                // run cannot overlap the next tick. A failed tick is dropped, since an exception
+                // leaving this async void handler would end the process.
                 this.monitorAlarmes.Stop();
 
                 if (this.Identidade == null)
@@ -599,9 +605,14 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     await this.ServicoControlador.AlterarStatus(this.Identidade, false, LocalControlador.Manual, true).NoSync();
                 }
             }
+            catch (Exception)
+            {
+            }
             finally
             {
-                this.monitorAlarmes.Start();
+                // After Dispose, which clears Identidade first, the disposed timer stays stopped.
+                if (this.Identidade != null)
+                    this.monitorAlarmes.Start();
             }
         }
 
@@ -657,9 +668,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     }
                 }
             }
+            catch (Exception)
+            {
+            }
             finally
             {
-                this.monitorMediaPonderada.Start();
+                if (this.Identidade != null)
+                    this.monitorMediaPonderada.Start();
             }
         }
 
@@ -682,15 +697,6 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
         private async Task EventoStatusControladorDeFluxoAlterado(StatusControladorFluxoAlterado evento, CancellationToken cancellationToken)
         {
-            // This handler ignores events that arrive less than one second after the last one it
-            // accepted. The timestamp is set before the identity and status checks, so an ignored
-            // or early-returning event still starts a new one-second window.
-            if (this.ultimaExecucaoEventoStatusControladorDeFluxoAlterado != DateTime.MinValue
-                && (DateTime.Now - this.ultimaExecucaoEventoStatusControladorDeFluxoAlterado).TotalSeconds < 1)
-                return;
-
-            this.ultimaExecucaoEventoStatusControladorDeFluxoAlterado = DateTime.Now;
-
             if (this.Identidade is null)
                 return;
 
@@ -702,6 +708,15 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // component is applied.
             if (controlador1.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente != evento.IdentidadeComponente)
                 return;
+
+            // This handler ignores events that arrive less than one second after the last one it
+            // accepted. The timestamp is set after the identity, status and component checks, so
+            // another flow controller's events do not start a new one-second window.
+            if (this.ultimaExecucaoEventoStatusControladorDeFluxoAlterado != DateTime.MinValue
+                && (DateTime.Now - this.ultimaExecucaoEventoStatusControladorDeFluxoAlterado).TotalSeconds < 1)
+                return;
+
+            this.ultimaExecucaoEventoStatusControladorDeFluxoAlterado = DateTime.Now;
 
             var controlador = await ServicoControlador.Repositorio.ObterParaSalvar(this.Identidade.IdentidadeDispositivo, cancellationToken).NoSync();
             if (controlador is null)
@@ -752,7 +767,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 return;
 
             // The flow controller is only reconfigured when the change carries a pulses-per-litre
-            // parameter. That value is then saved back to the device's parameters.
+            // parameter. That value, with a zero replaced by 1 as at start-up, is then saved back
+            // to the device's parameters.
             var pulsosPorLitro = dispositivoControlandoAlterado.DispositivoControlando.ColecaoParametros.ListaParametros.FirstOrDefault(x => x.IdentidadeParametro == FabricaIdentidadeParametroPulverizacao.PulsosPorLitro);
             if (pulsosPorLitro is null)
                 return;
@@ -762,7 +778,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente,
                     new()
                     {
-                        PulsosPorLitro = pulsosPorLitro.Dado,
+                        PulsosPorLitro = pulsosPorLitro.Dado == 0 ? 1 : pulsosPorLitro.Dado,
                         Proporcional = (float)(controlador.DispositivoControlando.Parametros.Proporcional ?? 0),
                         Integral = (float)(controlador.DispositivoControlando.Parametros.Integral ?? 0),
                         Derivativa = (float)(controlador.DispositivoControlando.Parametros.Derivativa ?? 0),
@@ -772,7 +788,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             if (controlador1 is null)
                 return;
 
-            controlador1.DispositivoControlando.Parametros.PulsosPorLitro = pulsosPorLitro.Dado;
+            controlador1.DispositivoControlando.Parametros.PulsosPorLitro = pulsosPorLitro.Dado == 0 ? 1 : pulsosPorLitro.Dado;
 
             await ServicoControlador.Repositorio.Salvar(controlador1, cancellationToken).NoSync();
         }

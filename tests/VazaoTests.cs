@@ -1,10 +1,15 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Solribex.Framework.Aplicacao.Messaging;
+using Solribex.Framework.Modelo;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
+using Solribex.Maquina.Controladores.Hospedeiro;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposAplicacao.Dados.Parametros;
+using Solribex.Maquina.Mensagens.ModuloOperacao.TelemetriasContinua;
+using Solribex.Maquina.Mensagens.ModuloOperacao.TelemetriasContinua.Dados;
 using Xunit;
 using static Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao.ComandoPulverizacao;
 
@@ -79,6 +84,13 @@ public class VazaoTests
         await Task.Delay(50);
         await c.Hospedeiro.Posicao(ctrl, 6, 0, 6);
         Assert.True(ctrl.Indicador.TempoTranslado > 0);
+
+        // A restarted service adds its area to the saved one.
+        await using var reinicio = new Composicao();
+        await reinicio.Hospedeiro.Criar(ctrl);
+        await reinicio.Status(ctrl, true);
+        await reinicio.Hospedeiro.Posicao(ctrl, 6, 500, 7);
+        Assert.Equal(1.8, ctrl.Indicador.AreaPercorridaHectare.Value, 3);
     }
 
     [Fact]
@@ -104,10 +116,9 @@ public class VazaoTests
         await c.Hospedeiro.Posicao(ctrl, 6, 0, 1);
         await c.Comando(ctrl, TipoComandoPulverizacao.Controlar, 100);
 
-        // Another component's report is ignored, and still starts the one-second window.
+        // Another component's report is ignored, and starts no one-second window.
         await c.Leitura("s1", 30, 9);
         Assert.Equal(0, ctrl.Sensores.VazaoLitrosPorMin);
-        await Task.Delay(1100);
         await c.Leitura("f1", 12, 5);
         await c.Leitura("f1", 24, 6);
 
@@ -166,6 +177,13 @@ public class VazaoTests
         await Task.Delay(2000);
         Assert.Equal(100, ctrl.Indicador.MediaDoseRealPorTrabalho);
         Assert.Equal(75, ctrl.Indicador.MediaErroDosePorTrabalho);
+
+        // A tick whose query fails is dropped, and the next tick runs.
+        var falhas = 0;
+        c.Resolver<Bus>().RegisterRequestHandler<ObterTodasTelemetriasContinuaGeometriaPorTrabalhoPorAplicacao, Result<PaginacaoTelemetriaContinuaGeometria, AvisosTelemetriaContinua>>(
+            (_, _) => { falhas++; throw new TimeoutException(); });
+        await Task.Delay(4000);
+        Assert.Equal(2, falhas);
     }
 
     [Fact]
@@ -175,12 +193,17 @@ public class VazaoTests
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
         await c.Status(ctrl, true);
 
+        // Finalising a controller that the service does not hold leaves its own running.
+        await c.Hospedeiro.Finalizar(HospedeiroControladores.NovoControlador("d4", Composicao.Tipo(3), "f1", Array.Empty<(double, string?)>(), new ParametroTipoAplicacaoPulverizacao(), 60));
+        await c.Hospedeiro.Posicao(ctrl, 6, 100, 1);
+        Assert.Equal(0.12, ctrl.Indicador.AreaPercorridaHectare.Value, 3);
+
         await c.Hospedeiro.Finalizar(ctrl);
         await c.Leitura("f1", 12, 5);
-        await c.Hospedeiro.Posicao(ctrl, 6, 100, 1);
+        await c.Hospedeiro.Posicao(ctrl, 6, 100, 2);
 
         Assert.Equal(0, ctrl.Sensores.VazaoLitrosPorMin);
-        Assert.Equal(0, ctrl.Indicador.AreaPercorridaHectare);
-        Assert.Empty(c.Fluxos("f1"));
+        Assert.Equal(0.12, ctrl.Indicador.AreaPercorridaHectare.Value, 3);
+        Assert.Equal(new[] { 0d }, c.Fluxos("f1"));
     }
 }
