@@ -471,6 +471,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 ComandoPulverizacao> ctrl, LocalControlador secao,
             CancellationToken cancellationToken)
         {
+            if (identidade != ctrl.DispositivoControlando.Identidade) return;
+
             // A controller switched on re-enables the product-quantity alarm.
             if (ctrl.Status)
                 teveAlarmeQtProduto = false;
@@ -479,6 +481,25 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // Controlando matches the valves.
             await AlterarEletronicaSessao(ctrl, cancellationToken).NoSync();
             await Controlando(ctrl, true, cancellationToken).NoSync();
+        }
+
+        public Task TrocouPosicao(Controlador<
+                MetasSensorPulverizacao,
+                MetasAlarmePulverizacao,
+                MetasIndicadorPulverizacao,
+                ParametroTipoAplicacaoPulverizacao,
+                IndicadoresPulverizacao,
+                SensoresPulverizacao,
+                ComandoPulverizacao> ctrl, CancellationToken cancellationToken)
+        {
+            // Each position of this controller restarts the 2-minute GPS watchdog.
+            if (identidade == ctrl.DispositivoControlando.Identidade)
+            {
+                timerSensorPosicao.Stop();
+                timerSensorPosicao.Start();
+            }
+
+            return Task.CompletedTask;
         }
 
         public async Task TrocouTrabalhoPorAplicacao(Controlador<
@@ -557,7 +578,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // With calibrated return, the width is the sum of the active sections' widths.
             // Otherwise it is the full working width. Switching sections off then lowers the
             // target flow in proportion.
-            if (ctrl.DispositivoControlando.Parametros.RetornoCalibrado.Value)
+            if (ctrl.DispositivoControlando.Parametros.RetornoCalibrado.GetValueOrDefault())
                 largura
                     = ctrl.SessaoDeTrabalho.Secoes.Where(x => x.Status).Sum(x => x.Largura.Value);
 
@@ -629,7 +650,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 // 30 s of position time.
                 if (ctrl.Sensores.DoseTeoricaLitrosPorHec != 0)
                     if (ctrl.Status)
-                        if (MathematicsExtensions.Subtract(ctrl.StatusPosicao.Horario, alarmeSemEletronica).Seconds.Value
+                        if (MathematicsExtensions.Subtract(ctrl.StatusPosicao.Horario, alarmeSemEletronica).TotalSeconds.Value
                             >= TotalTimeSecondAlarmeResumido)
                         {
                             await servicoApontamentoAlarmeResumido.Criar(FabricaIdentidadeAlarmePulverizacao.FluxoParado, -1, ctrl, false, CancellationToken.None).NoSync();
@@ -665,7 +686,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
             {
                 IdentidadeComponente idMotor;
-                idMotor = controlador.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente;
+                idMotor = controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
 
                 if (idMotor == null) continue;
 
@@ -798,7 +819,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     // Same width rule as in Controlando: with calibrated return, only the sections
                     // switched on count toward the width, so the dose matches the area actually
                     // sprayed.
-                    if (controlador.DispositivoControlando.Parametros.RetornoCalibrado.Value)
+                    if (controlador.DispositivoControlando.Parametros.RetornoCalibrado.GetValueOrDefault())
                         largura
                             = controlador.SessaoDeTrabalho.Secoes.Where(x => x.Status).Sum(x => x.Largura.Value);
                     else
@@ -815,9 +836,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     {
                         controlador.Sensores.DoseRealLitrosPorHec = status.LitrosPorMinuto;
                     }
-                    // When the speed sensor reads 0, the applied dose is 0. This also keeps the
-                    // per-hectare division from running with a zero speed.
-                    if (controlador.Sensores.Velocidade != 0)
+                    // When the speed sensor, the speed used below or the width is 0, the applied
+                    // dose is 0. This keeps the per-hectare division from running with a zero.
+                    if (controlador.Sensores.Velocidade != 0 && largura != 0
+                        && (carregaSimulada ? velocidadeSimulada : controlador.StatusPosicao.Velocidade.Value) != 0)
                     {
                         if (status.TotalDeLitros == voltasMotorInicial && status.LitrosPorMinuto < 10)
                         {
@@ -876,8 +898,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     = await repositorioControlador.Restaurar(identidade, default).NoSync();
             if (ctrl == null) return;
 
-            // Fires every 2 minutes for as long as the timer runs. Nothing shown here restarts it
-            // on position updates, so it reports a lost position signal on each tick.
+            // Fires 2 minutes after the last position update, and every 2 minutes after that
+            // while none arrives, reporting a lost position signal on each tick.
             await servicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmePulverizacao.PerdaDeSinalGps, 0, 1, ctrl, false, CancellationToken.None).NoSync();
         }
 

@@ -145,7 +145,7 @@ namespace Solribex.Maquina.Controladores.Modelo.AgregadoControladoresEspecificos
         Task Inicializado(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken);
         Task Finalizado(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken);
         Task TrocouComando(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken);
-        Task TrocouPosicao(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken) => Task.CompletedTask;
+        Task TrocouPosicao(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken);
         Task TrocouStatus(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, LocalControlador secao, CancellationToken cancellationToken);
         Task TrocouTrabalho(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken);
         Task TrocouTrabalhoPorAplicacao(Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando> ctrl, CancellationToken cancellationToken);

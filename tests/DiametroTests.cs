@@ -29,14 +29,14 @@ public class DiametroTests
 
         Assert.Equal(0, ctrl.Indicador.AreaAplicada);
         Assert.Equal(0, ctrl.Sensores.DoseTeoricaLitrosPorHec);
-        // Without a proportional gain the whole tuning takes its defaults, for each section's flow controller.
-        var configuracoes = c.Recebidos<ConfigurarControladorFluxo>();
-        Assert.Equal(new[] { "s1", "s2" }, configuracoes.Select(x => x.IdentidadeComponente.Nome));
-        Assert.Equal(new ConfiguracaoControladorFluxo { PulsosPorLitro = 8, Proporcional = 0.01f, Integral = 10000, PotenciaMaxima = new Percent(100) }, configuracoes[0].Configuracao);
+        // Without a proportional gain the whole tuning takes its defaults, on the boom's flow controller.
+        var configuracao = Assert.Single(c.Recebidos<ConfigurarControladorFluxo>());
+        Assert.Equal("f2", configuracao.IdentidadeComponente.Nome);
+        Assert.Equal(new ConfiguracaoControladorFluxo { PulsosPorLitro = 8, Proporcional = 0.01f, Integral = 10000, PotenciaMaxima = new Percent(100) }, configuracao.Configuracao);
 
         // A second start-up finds the same tuning on the device and sends none.
         await c.Hospedeiro.Criar(ctrl);
-        Assert.Equal(2, c.Recebidos<ConfigurarControladorFluxo>().Count);
+        Assert.Single(c.Recebidos<ConfigurarControladorFluxo>());
 
         // With its own tuning, an unset valve maximum becomes 500.
         var outro = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true, Proporcional = 0.5f }, dispositivo: "d3");
@@ -102,7 +102,7 @@ public class DiametroTests
     public async Task D4_StatusDoControladorDeFluxo_DaADoseRealComAVelocidadeOuASimulada()
     {
         await using var c = new Composicao();
-        await c.Leitura("s2", 0, 3);
+        await c.Leitura("f2", 0, 3);
         var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
         await c.Status(ctrl, true, true, true);
         await c.Hospedeiro.Posicao(ctrl, 10.8f, 0, 1);
@@ -113,6 +113,11 @@ public class DiametroTests
         // A total still at the start-up reading, under 10 L/min, is no flow.
         await c.Leitura("f2", 5, 3);
         Assert.Equal(0, ctrl.Sensores.DoseRealLitrosPorHec);
+        // With calibrated return and every section off there is no width, and no dose.
+        await c.Status(ctrl, true, false, false);
+        await c.Leitura("f2", 27, 9);
+        Assert.Equal(0, ctrl.Sensores.DoseRealLitrosPorHec);
+        await c.Status(ctrl, true, true, true);
         // While simulating 2 m/s: 12 x 10000 / (2 x 10 x 60) = 100 L/ha.
         await c.Comando(ctrl, TipoComandoPulverizacao.SimularVelocidade, 100, -1, 7.2f);
         await c.Leitura("f2", 12, 9);
@@ -127,7 +132,8 @@ public class DiametroTests
     {
         await using var c = new Composicao();
         // The device has no flow controller f9, so it answers every flow command with a warning.
-        var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true }, fluxo: "f9");
+        // Calibrated return is left unset: the whole boom counts.
+        var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao(), fluxo: "f9");
         await c.Status(ctrl, true, true, true);
 
         foreach (var segundos in new[] { 100, 110, 131 })
@@ -166,7 +172,11 @@ public class DiametroTests
         var motor = c.Alarmes.Alarmes.First();
         Assert.Equal((FabricaIdentidadeAlarmePulverizacao.FluxoParado, 5000f, false), (motor.Identidade, motor.Valor, motor.Resumido));
 
+        // A position restarts the GPS watchdog, which fires 2 minutes after the last one.
+        await c.Hospedeiro.Posicao(ctrl, 10.8f, 0, 1);
         await Task.Delay(TimeSpan.FromSeconds(115));
+        Assert.DoesNotContain(c.Alarmes.Alarmes, x => x.Identidade == FabricaIdentidadeAlarmePulverizacao.PerdaDeSinalGps);
+        await Task.Delay(TimeSpan.FromSeconds(10));
         Assert.Contains(c.Alarmes.Alarmes, x => x.Identidade == FabricaIdentidadeAlarmePulverizacao.PerdaDeSinalGps);
     }
 
@@ -182,6 +192,7 @@ public class DiametroTests
         await c.Hospedeiro.Finalizar(ctrl);
         await c.Leitura("f2", 27, 9);
         await c.Comando(ctrl, TipoComandoPulverizacao.Controlar, 100);
+        await c.Status(ctrl, false, false, false);
 
         Assert.Equal(new[] { 27d, 27d }, c.Fluxos("f2"));
         Assert.Equal(0, ctrl.Sensores.DoseRealLitrosPorHec);
