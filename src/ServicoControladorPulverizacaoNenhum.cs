@@ -91,10 +91,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         }
         /// <summary>
         /// A last flow command is sent before the subscription is dropped and the identity cleared.
-        /// After this, all handlers return early.
+        /// After this, all handlers return early. Another controller's end leaves this one running.
         /// </summary>
         public async Task Finalizado(Controlador<MetasSensorPulverizacao, MetasAlarmePulverizacao, MetasIndicadorPulverizacao, ParametroTipoAplicacaoPulverizacao, IndicadoresPulverizacao, SensoresPulverizacao, ComandoPulverizacao> ctrl, CancellationToken cancellationToken)
         {
+            if (identidade != ctrl.DispositivoControlando.Identidade) return;
             await Controlando(ctrl, cancellationToken).NoSync();
             Dispose();
         }

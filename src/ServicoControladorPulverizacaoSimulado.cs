@@ -174,9 +174,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             }
 
             // Distance is added only when the throttle window below has opened, so it is measured
-            // between positions at least five seconds apart. lastPosition is still updated on
-            // every call, so the distance covers only the last step before each window, not the
-            // whole five seconds.
+            // between positions at least five seconds apart. While the controller is on,
+            // lastPosition only moves when a window opens, so each window measures from the fix of
+            // the one before.
             if (lastPosition != null && controlaPosicaoSegura)
             {
                 // The first measured step starts the total at zero, because adding to a null
@@ -192,8 +192,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     new Kilometre(distance / 1000d);
             }
 
-            // Updated after the distance step, so the next call measures from this fix.
-            lastPosition = controlador.StatusPosicao.Posicao;
+            // Updated after the distance step, so the next window measures from this fix.
+            if (lastPosition == null || controlaPosicaoSegura || !controlador.Status)
+                lastPosition = controlador.StatusPosicao.Posicao;
 
             // Saved before Controlando so that the flow command uses the state already persisted.
             await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();

@@ -200,6 +200,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             ComandoPulverizacao> ctrl,
             CancellationToken cancellationToken)
         {
+            if (identidade != ctrl.DispositivoControlando.Identidade) return;
+
             // Controlando runs while the handlers are still registered, and only afterwards are
             // they removed.
             await Controlando(ctrl, cancellationToken).NoSync();
