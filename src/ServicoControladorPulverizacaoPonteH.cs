@@ -885,47 +885,61 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
         private async void TempoSemSinalSensorPosicao(object? sender, System.Timers.ElapsedEventArgs e)
         {
-            if (identidade == null) return;
+            // A failed tick is dropped, since an exception leaving this async void handler would
+            // end the process.
+            try
+            {
+                if (identidade == null) return;
 
-            Controlador<
-                MetasSensorPulverizacao,
-                MetasAlarmePulverizacao,
-                MetasIndicadorPulverizacao,
-                ParametroTipoAplicacaoPulverizacao,
-                IndicadoresPulverizacao,
-                SensoresPulverizacao,
-                ComandoPulverizacao>? ctrl
-                    = await repositorioControlador.Restaurar(identidade, default).NoSync();
-            if (ctrl == null) return;
+                Controlador<
+                    MetasSensorPulverizacao,
+                    MetasAlarmePulverizacao,
+                    MetasIndicadorPulverizacao,
+                    ParametroTipoAplicacaoPulverizacao,
+                    IndicadoresPulverizacao,
+                    SensoresPulverizacao,
+                    ComandoPulverizacao>? ctrl
+                        = await repositorioControlador.Restaurar(identidade, default).NoSync();
+                if (ctrl == null) return;
 
-            // Fires 2 minutes after the last position update, and every 2 minutes after that
-            // while none arrives, reporting a lost position signal on each tick.
-            await servicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmePulverizacao.PerdaDeSinalGps, 0, 1, ctrl, false, CancellationToken.None).NoSync();
+                // Fires 2 minutes after the last position update, and every 2 minutes after that
+                // while none arrives, reporting a lost position signal on each tick.
+                await servicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmePulverizacao.PerdaDeSinalGps, 0, 1, ctrl, false, CancellationToken.None).NoSync();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private async void TempoSemSinalMotor(object? sender, System.Timers.ElapsedEventArgs e)
         {
-            if (identidade == null) return;
+            try
+            {
+                if (identidade == null) return;
 
-            Controlador<
-                MetasSensorPulverizacao,
-                MetasAlarmePulverizacao,
-                MetasIndicadorPulverizacao,
-                ParametroTipoAplicacaoPulverizacao,
-                IndicadoresPulverizacao,
-                SensoresPulverizacao,
-                ComandoPulverizacao>? ctrl
-                    = await repositorioControlador.Restaurar(identidade, default).NoSync();
-            if (ctrl == null) return;
+                Controlador<
+                    MetasSensorPulverizacao,
+                    MetasAlarmePulverizacao,
+                    MetasIndicadorPulverizacao,
+                    ParametroTipoAplicacaoPulverizacao,
+                    IndicadoresPulverizacao,
+                    SensoresPulverizacao,
+                    ComandoPulverizacao>? ctrl
+                        = await repositorioControlador.Restaurar(identidade, default).NoSync();
+                if (ctrl == null) return;
 
-            if (ctrl.Status)
-                if (ctrl.Comando.Comando.DoseProduto1 > 0)
-                {
-                    // Raised only while the controller is on and the product 1 dose is positive.
-                    // The timer interval in milliseconds is passed as the alarm value.
-                    await servicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmePulverizacao.FluxoParado, (float)timerMotor.Interval, 1, ctrl, false, CancellationToken.None).NoSync();
-                    gerouAlarmeMotor = true;
-                }
+                if (ctrl.Status)
+                    if (ctrl.Comando.Comando.DoseProduto1 > 0)
+                    {
+                        // Raised only while the controller is on and the product 1 dose is positive.
+                        // The timer interval in milliseconds is passed as the alarm value.
+                        await servicoApontamentoAlarme.Criar(FabricaIdentidadeAlarmePulverizacao.FluxoParado, (float)timerMotor.Interval, 1, ctrl, false, CancellationToken.None).NoSync();
+                        gerouAlarmeMotor = true;
+                    }
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private async Task<bool> EnviaComandoTodosControladoresFluxo(Controlador<
