@@ -148,7 +148,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             var valorIndicadorRendimentoHectare = indicadoresTrabalho.RendimentoHectare;
             var valorIndicadorTempoParado = indicadoresTrabalho.TempoParado;
             var valorIndicadorTempoTrabalhado = indicadoresTrabalho.TempoTrabalhado;
-            var valorIndicadorTempoTrabalhadoMedia = indicadoresTrabalho.TempoTranslado;
+            var valorIndicadorTempoTranslado = indicadoresTrabalho.TempoTranslado;
             var valorIndicadorMediaDoseReal = indicadoresTrabalho.MediaDoseRealPorTrabalho;
             var valorIndicadorMediaErroDose = indicadoresTrabalho.MediaErroDosePorTrabalho;
             var valorIndicadorQuantidadeProdutoGasto = indicadoresTrabalho.QuantidadeProdutoGasto;
@@ -176,9 +176,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 valorIndicadorTempoTrabalhado = indicadoresTrabalho.TempoTrabalhado = 0;
             }
 
-            if (valorIndicadorTempoTrabalhadoMedia == null)
+            if (valorIndicadorTempoTranslado == null)
             {
-                valorIndicadorTempoTrabalhadoMedia = indicadoresTrabalho.TempoTranslado = 0;
+                valorIndicadorTempoTranslado = indicadoresTrabalho.TempoTranslado = 0;
             }
 
             if (valorIndicadorMediaDoseReal == null)
@@ -213,7 +213,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             var valorSensorDoseReal = controlador.Sensores.DoseRealLitrosPorHec;
             var valorSensorDoseTeorica = controlador.Sensores.DoseTeoricaLitrosPorHec;
             var valorSensorErroDosePorcentagem = controlador.Sensores.ErroDosePorcentagem;
-            var valorSensor4Velocidade = controlador.Sensores.Velocidade;
+            var valorSensorVelocidade = controlador.Sensores.Velocidade;
 
             if (valorSensorVazaoLitrosPorMin is null)
             {
@@ -240,9 +240,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 valorSensorErroDosePorcentagem = controlador.Sensores.ErroDosePorcentagem = 0;
             }
 
-            if (valorSensor4Velocidade == null)
+            if (valorSensorVelocidade == null)
             {
-                valorSensor4Velocidade = controlador.Sensores.Velocidade = 0;
+                valorSensorVelocidade = controlador.Sensores.Velocidade = 0;
             }
 
             AtualizarSensoresDasSecoes(controlador);
@@ -288,10 +288,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                         this.Identidade.IdentidadeDispositivo,
                         controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente,
                         new(){
-                            PulsosPorLitro = (float)(ctrl.DispositivoControlando.Parametros.PulsosPorLitro ?? (float)1),
-                            Proporcional = (float)(ctrl.DispositivoControlando.Parametros.Proporcional ?? 0),
-                            Integral = (float)(ctrl.DispositivoControlando.Parametros.Integral ?? 0),
-                            Derivativa = (float)(ctrl.DispositivoControlando.Parametros.Derivativa ?? 0),
+                            PulsosPorLitro = ctrl.DispositivoControlando.Parametros.PulsosPorLitro ?? 1,
+                            Proporcional = ctrl.DispositivoControlando.Parametros.Proporcional ?? 0,
+                            Integral = ctrl.DispositivoControlando.Parametros.Integral ?? 0,
+                            Derivativa = ctrl.DispositivoControlando.Parametros.Derivativa ?? 0,
                         }), cancellationToken).NoSync();
             }
 
@@ -375,14 +375,14 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
                 controlador.SessaoDeTrabalho.ValorIndicador.AreaPercorridaHectare = (float?)areaPercorrida ?? 0;
 
-                // TempoTrabalhado is kept in minutes, so this name says hours but the yield below
-                // is hectares per minute of worked time. The yield is only updated when both area
-                // and time are positive, which avoids dividing by zero.
-                var tempoTrabalhadoEmHoras = controlador.SessaoDeTrabalho.ValorIndicador.TempoTrabalhado;
+                // TempoTrabalhado is kept in minutes, so the yield below is hectares per minute of
+                // worked time. The yield is only updated when both area and time are positive,
+                // which avoids dividing by zero.
+                var tempoTrabalhadoEmMinutos = controlador.SessaoDeTrabalho.ValorIndicador.TempoTrabalhado;
 
-                if (areaPercorrida > 0f && tempoTrabalhadoEmHoras > 0f)
+                if (areaPercorrida > 0f && tempoTrabalhadoEmMinutos > 0f)
                 {
-                    controlador.SessaoDeTrabalho.ValorIndicador.RendimentoHectare = (float)(areaPercorrida / tempoTrabalhadoEmHoras ?? 0.1);
+                    controlador.SessaoDeTrabalho.ValorIndicador.RendimentoHectare = (float)(areaPercorrida / tempoTrabalhadoEmMinutos ?? 0.1);
                 }
 
                 controlador.SessaoDeTrabalho.ValorIndicador.CapacidadeTanqueAtual =
@@ -724,7 +724,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
             // The controller reports a running total of litres, so the stored amount is
             // overwritten with it rather than added to.
-            controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProdutoGasto = (float)evento.StatusControladorFluxo.TotalDeLitros;
+            controlador.SessaoDeTrabalho.ValorIndicador.QuantidadeProdutoGasto = evento.StatusControladorFluxo.TotalDeLitros;
             controlador.Sensores.VazaoLitrosPorMin = evento.StatusControladorFluxo.LitrosPorMinuto;
 
             // The dose is left at its last value when the width or the speed is zero, which keeps
@@ -779,9 +779,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     new()
                     {
                         PulsosPorLitro = pulsosPorLitro.Dado == 0 ? 1 : pulsosPorLitro.Dado,
-                        Proporcional = (float)(controlador.DispositivoControlando.Parametros.Proporcional ?? 0),
-                        Integral = (float)(controlador.DispositivoControlando.Parametros.Integral ?? 0),
-                        Derivativa = (float)(controlador.DispositivoControlando.Parametros.Derivativa ?? 0),
+                        Proporcional = controlador.DispositivoControlando.Parametros.Proporcional ?? 0,
+                        Integral = controlador.DispositivoControlando.Parametros.Integral ?? 0,
+                        Derivativa = controlador.DispositivoControlando.Parametros.Derivativa ?? 0,
                     }), cancellationToken).NoSync();
 
             var controlador1 = await ServicoControlador.Repositorio.ObterParaSalvar(this.Identidade.IdentidadeDispositivo, cancellationToken).NoSync();
