@@ -13,6 +13,7 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.Sensores.Mensagens;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.Sensores.Mensagens.Eventos;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.Trabalhos.Eventos;
 using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens.ApontamentosAlarme;
 using Solribex.Maquina.Cadastro.DominioOperacao.Mensagens.ApontamentosAlarmeResumido;
@@ -109,7 +110,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         private readonly System.Timers.Timer timerMotor;
         private readonly System.Timers.Timer timerCalibracao;
 
-        private readonly IdentidadeTipoControlador identidadeTipoControlador = new(FabricaIdentidadeTipoAplicacao.Pulverizacao, 2);
+        private readonly IdentidadeTipoControlador identidadeTipoControlador = new(FabricaIdentidadeTipoAplicacao.Pulverizacao, (byte)IdentidadeTipoControladorPulverizacao.Diametro);
         private IdentidadeDispositivoControlando? identidade;
         private SolribexEpochDateTime alarmeResumidoQtProduto;
 
@@ -120,13 +121,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         private float totalTimeSecondAlarmeResumidoQtProduto = TotalTimeSecondAlarmeResumido;
         private SolribexEpochDateTime ultimoControlando;
 
-        private uint? voltasMotorInicial;
+        private uint? litrosMotorInicial;
         private uint? litrosMotorAtual;
 
         private float nivelTanque;
 
-        private float? rpmTeorico;
-        private float? rpmTeoricoOld;
+        private float? litrosPorMinutoTeorico;
+        private float? litrosPorMinutoTeoricoAnterior;
         private float? rpmMaximo;
 
         private DisposableContainer? disposable;
@@ -272,10 +273,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             ultimoControlando = SolribexEpochDateTime.Epoch;
             alarmeSemEletronica = SolribexEpochDateTime.Epoch;
             alarmeSemSensorPosicao = SolribexEpochDateTime.Epoch;
-            voltasMotorInicial = 0;
+            litrosMotorInicial = 0;
             litrosMotorAtual = 0;
-            rpmTeorico = 0;
-            rpmTeoricoOld = 0;
+            litrosPorMinutoTeorico = 0;
+            litrosPorMinutoTeoricoAnterior = 0;
             rpmMaximo = 0;
             teveAlarmeQtProduto = false;
 
@@ -416,11 +417,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     }
                 case ComandoPulverizacao.TipoComandoPulverizacao.SimularVelocidade:
                     {
-                        var controVel = await repositorioControlador.ObterParaSalvar(identidade, cancellationToken).NoSync();
-                        if (controVel != null)
-                            controVel.Sensores.DoseTeoricaLitrosPorHec = 0;
+                        var controlador = await repositorioControlador.ObterParaSalvar(identidade, cancellationToken).NoSync();
+                        if (controlador != null)
+                            controlador.Sensores.DoseTeoricaLitrosPorHec = 0;
 
-                        await repositorioControlador.Salvar(controVel, cancellationToken).NoSync();
+                        await repositorioControlador.Salvar(controlador, cancellationToken).NoSync();
 
                         // A product 1 dose of -1 ends simulation: the simulated-speed flag is
                         // cleared, flow is set to 0, and the section outputs are closed.
@@ -479,7 +480,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
             // Section outputs are updated before the flow setpoint, so the width used in
             // Controlando matches the valves.
-            await AlterarEletronicaSessao(ctrl, cancellationToken).NoSync();
+            await AlterarEletronicaSecoes(ctrl, cancellationToken).NoSync();
             await Controlando(ctrl, true, cancellationToken).NoSync();
         }
 
@@ -538,7 +539,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 IndicadoresPulverizacao,
                 SensoresPulverizacao,
                 ComandoPulverizacao> ctrl, float velocidade, float doseProduto,
-            byte sessao, CancellationToken cancellationToken)
+            byte secao, CancellationToken cancellationToken)
         {
             double calculo = 0;
             if (velocidade != 0 && doseProduto != 0)
@@ -547,11 +548,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 // times section width (m) times 60 s/min, divided by 10000 m²/ha. For example, 100
                 // L/ha at 2 m/s over a 5 m section gives 100*2*5*60/10000 = 6 L/min. A zero speed
                 // or zero dose leaves the result at 0, so the section is commanded to stop.
-                calculo = doseProduto * velocidade * ctrl.DispositivoControlando.Secoes[sessao].Largura.Value * 60 / 10000;
+                calculo = doseProduto * velocidade * ctrl.DispositivoControlando.Secoes[secao].Largura.Value * 60 / 10000;
             }
 
             var comando = new ComandoControladorFluxo(ShapeMapExtensions.DoubleToFloat(calculo));
-            await EnviaComandoControladorFluxoSecao(ctrl, comando, sessao, true, cancellationToken).NoSync();
+            await EnviaComandoControladorFluxoSecao(ctrl, comando, secao, true, cancellationToken).NoSync();
         }
 
         private Task Controlando(Controlador<
@@ -571,7 +572,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             != ComandoPulverizacao.TipoComandoPulverizacao.Calibrar))
                 return Task.CompletedTask;
 
-            bool acha = true;
+            bool dentroDaFaixa = true;
 
             double largura = ctrl.Largura.Value;
 
@@ -585,27 +586,27 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // Whole-boom target flow in L/min, using the same formula as the simulated per-section
             // case. For example, 150 L/ha at 3 m/s over 20 m gives 150*3*60/10000*20 = 54 L/min.
             // The dose falls back to 0 when unset, so a missing dose commands no flow.
-            float rpmCalculo = (float)(ctrl.Sensores.DoseTeoricaLitrosPorHec.GetValueOrDefault()
+            float litrosPorMinutoCalculo = (float)(ctrl.Sensores.DoseTeoricaLitrosPorHec.GetValueOrDefault()
                 * ctrl.StatusPosicao.Velocidade.ToMetrePerSecond().Value * 60 / 10000
                 * largura);
 
             // While the controller status is off, the target is 0 whatever the dose and speed are.
             if (ctrl.Status)
-                rpmTeorico = rpmCalculo;
+                litrosPorMinutoTeorico = litrosPorMinutoCalculo;
             else
-                rpmTeorico = 0;
+                litrosPorMinutoTeorico = 0;
 
             // Setpoints within ±2 L/min of the last value sent count as unchanged. For example, a
             // last value of 54 accepts anything from 52 to 56 without a resend.
-            if (!((rpmTeorico >= (rpmTeoricoOld - 2))
-                && (rpmTeorico <= (rpmTeoricoOld + 2))))
+            if (!((litrosPorMinutoTeorico >= (litrosPorMinutoTeoricoAnterior - 2))
+                && (litrosPorMinutoTeorico <= (litrosPorMinutoTeoricoAnterior + 2))))
             {
-                acha = false;
+                dentroDaFaixa = false;
             }
 
             // Unless forced, a changed setpoint is sent at most once per second of position time.
             // This stops every position update from flooding the bus with flow commands.
-            if (!acha && !force && MathematicsExtensions.Subtract(ctrl.StatusPosicao.Horario, ultimoControlando).TotalSeconds.Value < 1)
+            if (!dentroDaFaixa && !force && MathematicsExtensions.Subtract(ctrl.StatusPosicao.Horario, ultimoControlando).TotalSeconds.Value < 1)
             {
                 return Task.CompletedTask;
             }
@@ -613,7 +614,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // These two are updated only when a command is actually sent, so the ±2 band and the 1
             // s spacing are always measured from the last setpoint sent.
             ultimoControlando = ctrl.StatusPosicao.Horario;
-            rpmTeoricoOld = rpmTeorico;
+            litrosPorMinutoTeoricoAnterior = litrosPorMinutoTeorico;
 
             // A flow command goes out only when the boom-level flow controller is configured. It
             // is sent without awaiting, so Controlando finishes before the bus reply arrives.
@@ -634,12 +635,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 SensoresPulverizacao,
                 ComandoPulverizacao> ctrl, CancellationToken cancellationToken)
         {
-            IdentidadeComponente idMotor;
-            idMotor = ctrl.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
+            IdentidadeComponente idMotor = ctrl.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
 
             var alterar = new AlterarComandoControladorFluxo(
                            ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo,
-                           idMotor, new ComandoControladorFluxo(rpmTeorico.Value));
+                           idMotor, new ComandoControladorFluxo(litrosPorMinutoTeorico.Value));
 
             AvisosControladorFluxo aviso = await bus.Send(alterar, cancellationToken).NoSync();
 
@@ -685,8 +685,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
             for (int i = 0; i < controlador.DispositivoControlando.Secoes.Count; i++)
             {
-                IdentidadeComponente idMotor;
-                idMotor = controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
+                IdentidadeComponente idMotor = controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
 
                 if (idMotor == null) continue;
 
@@ -700,7 +699,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
                 // The controller's current litre total becomes the baseline. Later statuses that
                 // still report this total are treated as no flow.
-                voltasMotorInicial = motor.Status.TotalDeLitros;
+                litrosMotorInicial = motor.Status.TotalDeLitros;
 
                 // If the device already holds the same tuning, it is not reconfigured.
                 // object.Equals compares the boxed values, so a null on one side and a value on
@@ -828,7 +827,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     litrosMotorAtual = status.TotalDeLitros;
                     // A litre total that still equals the starting reading, together with a rate
                     // below 10 L/min, is treated as no flow, and the applied dose is forced to 0.
-                    if (status.TotalDeLitros == voltasMotorInicial && status.LitrosPorMinuto < 10)
+                    if (status.TotalDeLitros == litrosMotorInicial && status.LitrosPorMinuto < 10)
                     {
                         controlador.Sensores.DoseRealLitrosPorHec = 0;
                     }
@@ -841,7 +840,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                     if (controlador.Sensores.Velocidade != 0 && largura != 0
                         && (carregaSimulada ? velocidadeSimulada : controlador.StatusPosicao.Velocidade.Value) != 0)
                     {
-                        if (status.TotalDeLitros == voltasMotorInicial && status.LitrosPorMinuto < 10)
+                        if (status.TotalDeLitros == litrosMotorInicial && status.LitrosPorMinuto < 10)
                         {
                             controlador.Sensores.DoseRealLitrosPorHec = 0;
                         }
@@ -958,9 +957,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
             if (p1)
             {
-                IdentidadeComponente idMotor;
-
-                idMotor = ctrl.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
+                IdentidadeComponente idMotor = ctrl.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente;
 
                 if (idMotor != null)
                 {
@@ -994,8 +991,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             {
                 if (p1)
                 {
-                    IdentidadeComponente idMotor;
-                    idMotor = ctrl.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente;
+                    IdentidadeComponente idMotor = ctrl.DispositivoControlando.Secoes[i].ComponenteTeorico0.IdentidadeComponente;
 
                     if (idMotor != null)
                     {
@@ -1030,9 +1026,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
             if (p1)
             {
-                IdentidadeComponente idMotor;
-
-                idMotor = ctrl.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente;
+                IdentidadeComponente idMotor = ctrl.DispositivoControlando.Secoes[secao].ComponenteTeorico0.IdentidadeComponente;
 
                 if (idMotor != null)
                 {
@@ -1049,7 +1043,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             return ret;
         }
 
-        private async Task AlterarEletronicaSessao(
+        private async Task AlterarEletronicaSecoes(
             Controlador<
                 MetasSensorPulverizacao,
                 MetasAlarmePulverizacao,
@@ -1081,7 +1075,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         {
             ComandoSaidaPonteH comandoPonteH = ComandoPonteH(status);
 
-            var bbb = await bus.Send(new AlterarComandoSaidaPonteH(
+            await bus.Send(new AlterarComandoSaidaPonteH(
                     identidade.IdentidadeDispositivo,
                     componenteTeorico0.IdentidadeComponente,
                     comandoPonteH),

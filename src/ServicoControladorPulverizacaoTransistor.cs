@@ -8,6 +8,7 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.Indicadores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.Sensores;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloPulverizacao.TiposControlador;
 
 namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao;
 
@@ -26,7 +27,7 @@ public class ServicoControladorPulverizacaoTransistor
     public ServicoControladorPulverizacaoTransistor(ServicoControlador<MetasSensorPulverizacao, MetasAlarmePulverizacao, MetasIndicadorPulverizacao, ParametroTipoAplicacaoPulverizacao, IndicadoresPulverizacao, SensoresPulverizacao, ComandoPulverizacao> servicoControlador,
                                                     ServicoApontamentoAlarme<MetasSensorPulverizacao, MetasAlarmePulverizacao, MetasIndicadorPulverizacao, ParametroTipoAplicacaoPulverizacao, IndicadoresPulverizacao, SensoresPulverizacao, ComandoPulverizacao> servicoApontamentoAlarme,
                                                     Bus bus)
-        : base(new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Pulverizacao, 3), servicoControlador, servicoApontamentoAlarme, bus)
+        : base(new IdentidadeTipoControlador(FabricaIdentidadeTipoAplicacao.Pulverizacao, (byte)IdentidadeTipoControladorPulverizacao.Vazao), servicoControlador, servicoApontamentoAlarme, bus)
     {
 
     }
