@@ -75,8 +75,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 if (!controlador.DispositivoControlando.Parametros.VelocidadeMaxima.HasValue) controlador.DispositivoControlando.Parametros.VelocidadeMaxima = new KilometrePerHour(100);
             }
 
-            var iv = controlador.SessaoDeTrabalho.ValorIndicador;
-            if (!iv.DistanciaTrabalhada.HasValue) iv.DistanciaTrabalhada = Kilometre.Zero;
+            var valorIndicador = controlador.SessaoDeTrabalho.ValorIndicador;
+            if (!valorIndicador.DistanciaTrabalhada.HasValue) valorIndicador.DistanciaTrabalhada = Kilometre.Zero;
 
             // Saved before subscribing, so the first transistor event already sees the defaulted
             // parameters.

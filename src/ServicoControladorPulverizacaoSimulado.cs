@@ -280,11 +280,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // The flow controller is read back after the command and rewritten through the manual
             // path only when its litres per minute differ. This avoids sending a redundant update
             // when the value already matches.
-            var aviso = await bus.Send(new ObterControladorFluxo(
+            var result = await bus.Send(new ObterControladorFluxo(
                 controlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, false, false), cancellationToken).NoSync();
 
-            if (aviso.TryGetValue(out var controladorFluxo, out _))
+            if (result.TryGetValue(out var controladorFluxo, out _))
             {
                 // Equals boxes both floats, so an exact match is required. Any tiny rounding
                 // difference causes a resend.

@@ -62,7 +62,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             ParametroTipoAplicacaoPulverizacao,
             IndicadoresPulverizacao,
             SensoresPulverizacao,
-            ComandoPulverizacao> repositorioControlador;
+            ComandoPulverizacao> servicoControlador;
 
         private const int IntervaloParaAtualizacaoDeAlarmeEmMinutos = 1;
         private const int IntervaloParaAtualizacaoDeAlarmeResumidosEmMinutos = 2;
@@ -106,7 +106,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
                 ParametroTipoAplicacaoPulverizacao,
                 IndicadoresPulverizacao,
                 SensoresPulverizacao,
-                ComandoPulverizacao> repositorioControlador,
+                ComandoPulverizacao> servicoControlador,
             ServicoApontamentoAlarme<
                 MetasSensorPulverizacao,
                 MetasAlarmePulverizacao,
@@ -126,7 +126,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         {
             this.bus = bus;
             this.eventosDominioControlador = eventosDominioControlador;
-            this.repositorioControlador = repositorioControlador;
+            this.servicoControlador = servicoControlador;
             this.servicoApontamentoAlarme = servicoApontamentoAlarme;
             this.servicoApontamentoAlarmeResumido = servicoApontamentoAlarmeResumido;
 
@@ -159,7 +159,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             identidade = ctrl.DispositivoControlando.Identidade;
             // ObterParaSalvar is used here because the controller is saved again below. A missing
             // controller leaves identidade set but registers no event handlers.
-            var controlador = await repositorioControlador.Repositorio.ObterParaSalvar(identidade, cancellationToken).NoSync();
+            var controlador = await servicoControlador.Repositorio.ObterParaSalvar(identidade, cancellationToken).NoSync();
 
             if (controlador == null)
                 return;
@@ -174,7 +174,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // value rather than null.
             valorIndicador.DistanciaTrabalhada ??= Kilometre.Zero;
 
-            await repositorioControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
+            await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
 
             // All four handler registrations are grouped into one container, so a single Dispose
             // removes all of them in both Finalizado and Dispose.
@@ -270,7 +270,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             if (identidade == null)
                 return AlteracaoRealizada.SemMudancas;
 
-            var controlador = await repositorioControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+            var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
 
             if (controlador == null)
                 return AlteracaoRealizada.SemMudancas;
@@ -285,7 +285,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // The same tempo value fills both timing arguments of the bridge command. The
             // pulses-per-minute argument is accepted but not passed on.
             var comando = new ComandoSaidaPonteH(potencia,horario,antiHorario, tempo, tempo);
-            var comandoAvisoPh = await bus.Send(new AlterarComandoSaidaPonteH(
+            await bus.Send(new AlterarComandoSaidaPonteH(
                 identidade.IdentidadeDispositivo,
                 controlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente,
                 comando), cancellationToken).NoSync();
@@ -299,7 +299,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
         {
             if (identidade == null) return;
 
-            var controlador = await repositorioControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+            var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
             if (controlador == null) return;
 
             // Only frequency changes on the component held in ComponenteTeorico1 are handled.
@@ -321,9 +321,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
 
             // The controller is saved both before and after TrocouEletronica runs, so the state it
             // sees is persisted and any changes it makes are kept.
-            await repositorioControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
+            await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
             await eventosDominioControlador.TrocouEletronica(controlador, cancellationToken).NoSync();
-            await repositorioControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
+            await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
 
         }
         /// <summary>
@@ -339,14 +339,14 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao
             // Only configuration changes for the controller bound at initialisation are copied.
             // The stored parameters are replaced with the values from the event and then saved.
             if (identidade != notification.DispositivoControlando.Identidade) return;
-            var controlador = await repositorioControlador.Repositorio.ObterParaSalvar(identidade, cancellationToken).NoSync();
+            var controlador = await servicoControlador.Repositorio.ObterParaSalvar(identidade, cancellationToken).NoSync();
 
             if (controlador == null)
                 return;
 
             controlador.DispositivoControlando.Parametros.SubstituirValores(notification.DispositivoControlando.ColecaoParametros);
 
-            await repositorioControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
+            await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
 
         }
         private Task Controlando(
