@@ -21,7 +21,7 @@ public class DiametroTests
     private static readonly ComandoSaidaPonteH Fechada = new(100, true, false);
 
     [Fact]
-    public async Task D1_Inicializado_AssumePadroesEAfinaSoOsControladoresDeFluxoDiferentes()
+    public async Task Inicializado_AssumePadroesEAfinaSoOsControladoresDeFluxoDiferentes()
     {
         await using var c = new Composicao();
 
@@ -45,7 +45,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D2_Comandos_NenhumControlarCalibrarLimparESimularVelocidade()
+    public async Task Comandos_NenhumControlarCalibrarLimparESimularVelocidade()
     {
         await using var c = new Composicao();
         var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
@@ -73,7 +73,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D3_Status_AbreOuFechaCadaSecaoEDepoisEnviaOFluxo()
+    public async Task Status_AbreOuFechaCadaSecaoEDepoisEnviaOFluxo()
     {
         await using var c = new Composicao();
         var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
@@ -99,7 +99,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D4_StatusDoControladorDeFluxo_DaADoseRealComAVelocidadeOuASimulada()
+    public async Task StatusDoControladorDeFluxo_DaADoseRealComAVelocidadeOuASimulada()
     {
         await using var c = new Composicao();
         await c.Leitura("f2", 0, 3);
@@ -128,7 +128,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D5_AvisoDoDispositivo_AlarmeResumidoNoMaximoUmPor30Segundos()
+    public async Task AvisoDoDispositivo_AlarmeResumidoNoMaximoUmPor30Segundos()
     {
         await using var c = new Composicao();
         // The device has no flow controller f9, so it answers every flow command with a warning.
@@ -148,7 +148,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D6_MudancaDeConfiguracao_SubstituiOsParametrosPelosDoCadastro()
+    public async Task MudancaDeConfiguracao_SubstituiOsParametrosPelosDoCadastro()
     {
         await using var c = new Composicao();
         var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true, CapacidadeDoTanque = 1000 });
@@ -159,7 +159,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D7_Vigias_SemSinalDoMotorESemSinalDeGps()
+    public async Task Vigias_SemSinalDoMotorESemSinalDeGps()
     {
         await using var c = new Composicao();
         var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
@@ -181,7 +181,7 @@ public class DiametroTests
     }
 
     [Fact]
-    public async Task D8_Finalizado_EnviaUmUltimoFluxoEIgnoraOQueVemDepois()
+    public async Task Finalizado_EnviaUmUltimoFluxoEIgnoraOQueVemDepois()
     {
         await using var c = new Composicao();
         var ctrl = await c.Diametro(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });

@@ -15,7 +15,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao.Tests;
 public class ModuloTests
 {
     [Fact]
-    public async Task F1_Container_ResolveFabricaEOsDoisServicosUmaInstanciaCada()
+    public async Task Container_ResolveFabricaEOsDoisServicosUmaInstanciaCada()
     {
         await using var c = new Composicao();
 
@@ -39,7 +39,7 @@ public class ModuloTests
     }
 
     [Fact]
-    public async Task F2_Criar_DaOServicoDeCadaTipoENuloParaOsDemais()
+    public async Task Criar_DaOServicoDeCadaTipoENuloParaOsDemais()
     {
         await using var c = new Composicao();
 
@@ -50,7 +50,7 @@ public class ModuloTests
     }
 
     [Fact]
-    public async Task F3_Calibracao_ComandaOFluxoNaVelocidadeDeSimulacaoSoParaVazaoIniciada()
+    public async Task Calibracao_ComandaOFluxoNaVelocidadeDeSimulacaoSoParaVazaoIniciada()
     {
         // The Vazao service serves one controller at a time, so the one without a component has its own composition.
         await using (var sem = new Composicao())

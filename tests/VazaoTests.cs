@@ -19,7 +19,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Pulverizacao.Tests;
 public class VazaoTests
 {
     [Fact]
-    public async Task V1_Inicializado_ZeraLeiturasEConfiguraOControladorDeFluxo()
+    public async Task Inicializado_ZeraLeiturasEConfiguraOControladorDeFluxo()
     {
         await using var c = new Composicao();
 
@@ -37,7 +37,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V2_Comando_NovaDoseEnviaLitrosPorMinutoEAMesmaDoseNada()
+    public async Task Comando_NovaDoseEnviaLitrosPorMinutoEAMesmaDoseNada()
     {
         await using var c = new Composicao();
         // With calibrated return the whole 12 m boom counts, even with the sections off.
@@ -54,7 +54,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V3_Posicao_AtualizaIndicadoresEEnviaOFluxoNoMaximoUmaVezPorSegundo()
+    public async Task Posicao_AtualizaIndicadoresEEnviaOFluxoNoMaximoUmaVezPorSegundo()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true, CapacidadeDoTanque = 2000 });
@@ -94,7 +94,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V4_Status_DesligarEnviaZeroESemRetornoCalibradoALarguraSegueAsSecoesLigadas()
+    public async Task Status_DesligarEnviaZeroESemRetornoCalibradoALarguraSegueAsSecoesLigadas()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = false });
@@ -108,7 +108,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V5_StatusDoControladorDeFluxo_DaDoseRealEErroUmaVezPorSegundo()
+    public async Task StatusDoControladorDeFluxo_DaDoseRealEErroUmaVezPorSegundo()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
@@ -131,7 +131,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V6_MudancaDeConfiguracao_ComPulsosPorLitroReconfiguraESalva()
+    public async Task MudancaDeConfiguracao_ComPulsosPorLitroReconfiguraESalva()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { PulsosPorLitro = 60, Proporcional = 0.5f });
@@ -146,7 +146,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V7_MonitorDeAlarmes_TanqueEVazaoAbaixoDoMinimoEDesligaOControlador()
+    public async Task MonitorDeAlarmes_TanqueEVazaoAbaixoDoMinimoEDesligaOControlador()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true, CapacidadeDoTanque = 100, CapacidadeTanqueMinima = 150, VazaoMinima = 2 });
@@ -161,7 +161,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V8_MonitorDeMediaPonderada_GuardaAsMediasDaPaginaDeTelemetria()
+    public async Task MonitorDeMediaPonderada_GuardaAsMediasDaPaginaDeTelemetria()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true }, continua: 1);
@@ -187,7 +187,7 @@ public class VazaoTests
     }
 
     [Fact]
-    public async Task V9_Finalizado_IgnoraOsEventosEPosicoesSeguintes()
+    public async Task Finalizado_IgnoraOsEventosEPosicoesSeguintes()
     {
         await using var c = new Composicao();
         var ctrl = await c.Vazao(new ParametroTipoAplicacaoPulverizacao { RetornoCalibrado = true });
