@@ -46,11 +46,10 @@ namespace Solribex.Mathematics.Model.TimeDate
         public static SolribexEpochDateTime Epoch => new(0);
     }
 
-    /// <summary>A span of time; both members give the whole span in seconds.</summary>
+    /// <summary>A span of time; TotalSeconds gives the whole span in seconds.</summary>
     public readonly record struct SolribexEpochTimeSpan(double TotalSecondsValue)
     {
         public Second TotalSeconds => new(TotalSecondsValue);
-        public Second Seconds => new(TotalSecondsValue);
     }
 
     public static class MathematicsExtensions
